@@ -1,0 +1,409 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Resources;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Globalization;
+using System.Collections;
+using System.Windows.Forms;
+using System.Runtime.InteropServices;
+
+
+namespace SelleRel
+{
+    [Guid("4CEF4F1B-AE9B-3C12-BB26-915C3570421E")]
+    public class SelleRel : ISelleRel
+    {
+        private string error;
+        private bool FDetailErrorMode = true;
+        private string endl = Environment.NewLine;
+
+
+
+
+        public SelleRel()
+        {
+        }
+
+        public bool GetDetailErrorMode()
+        {
+            return FDetailErrorMode;
+        }
+
+        private static bool IsInsideDirectory(string baseDir, string path)
+        {
+            string root = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "." : baseDir);
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                root += Path.DirectorySeparatorChar;
+            }
+            return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public void SetDetailErrorMode(bool FullOut)
+        {
+            this.FDetailErrorMode = FullOut;
+        }
+
+        public string GetOutputInfo()
+        {
+            string a = error;
+            error = "";
+            return a;
+        }
+
+        public string GetNETVersion(string fileName)
+        {
+            try
+            {
+                Assembly assembly = Assembly.ReflectionOnlyLoadFrom(fileName);
+
+                string[] manifestResourceNames = assembly.GetManifestResourceNames();
+                foreach (string name in manifestResourceNames)
+                {
+                    Match match = Regex.Match(name, ".g.resources$");
+
+                    if (match.Success)
+                    {
+                        return "v3.0";
+                    }
+                }
+                return assembly.ImageRuntimeVersion;
+            }
+            catch (Exception ex)
+            {
+                error += endl + ex.ToString() + endl;
+                return "";
+            }
+        }
+
+
+
+        /// <summary>
+        /// Извлечение из файла ресурсов (.resources) содержимаго в файл (.resx)
+        /// </summary>
+        /// <param name="ResourcesFileName">Имя файла ресурсов (.resources)</param>
+        /// <param name="outputDir">Каталог для сохранения</param>
+        /// <returns>Используется для последующей интеграции в сборку ресурсов</returns>	
+        public bool ExtractFromResources(string ResourcesFileName, string outputDir)
+        {
+            try
+            {
+                FileStream fileIn = new FileStream(ResourcesFileName, FileMode.Open);
+
+                if (DecompileBinaryResource(fileIn,
+                    outputDir + Path.GetFileNameWithoutExtension(ResourcesFileName) + ".resx"))
+                {
+                    fileIn.Close();
+                    return true;
+                }
+                else
+                {
+                    error = error + "Error! Can`t extract resources from \"" + ResourcesFileName + "\" " + endl;
+                    fileIn.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                error = error + "Error! Can`t read file \"" + ResourcesFileName + "\" " +
+                     (FDetailErrorMode == true ? ex.ToString() : "") + endl;
+            }
+            return false;
+        }
+
+        /// <summary>
+        ///  Извлечение ресурсов в бинарном виде из потока Resource в файл ResX (внутренний метод)
+        /// </summary>
+        /// <param name="Resource">Поток с ресурсами</param>
+        /// <param name="OutResxName">Имя Ресурсного файла (.resx)</param>
+        /// <returns></returns>
+        private bool DecompileBinaryResource(Stream Resource, string OutResxName)
+        {
+            Resource.Seek(0, SeekOrigin.Begin);
+            try
+            {
+                ResourceReader resourceReader = new ResourceReader(Resource);
+                System.Collections.IDictionaryEnumerator idict = resourceReader.GetEnumerator();
+
+                ResXResourceWriter myResXResourceWriter = new ResXResourceWriter(OutResxName);
+
+                while (idict.MoveNext())
+                {
+                    try
+                    {
+                        if (Regex.Match(idict.Key.ToString(), ".xaml$", RegexOptions.IgnoreCase).Success)
+                        {
+                            string xamlDir = Path.GetDirectoryName(OutResxName);
+                            string xamlPath = Path.Combine(xamlDir, idict.Key.ToString());
+
+                            if (!IsInsideDirectory(xamlDir, xamlPath))
+                            {
+                                throw new IOException("Resource name \"" + idict.Key.ToString() +
+                                    "\" points outside the output directory");
+                            }
+
+                            FileStream fileIn1 = new FileStream(xamlPath, FileMode.Create);
+
+                            byte[] byteBuffer = new byte[((Stream)idict.Value).Length];
+
+                            ((Stream)idict.Value).Read(byteBuffer, 0, byteBuffer.Length);
+                            fileIn1.Write(byteBuffer, 0, byteBuffer.Length);
+
+                            fileIn1.Close();
+                        }
+                        else
+                        {
+                            myResXResourceWriter.AddResource(idict.Key.ToString(), idict.Value);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        error = error + "Skip resource \"" + idict.Key.ToString() + "\" " +
+                            (FDetailErrorMode == true ? ex.ToString() : "") + endl;
+                    }
+                }
+                myResXResourceWriter.Generate();
+                myResXResourceWriter.Close();
+            }
+
+            catch (Exception ex)
+            {
+                error += FDetailErrorMode == true ? ex.ToString() + endl : "";
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Извлечение ресурсов в бинарном виде из сборки в файлы Resx
+        /// </summary>
+        /// <param name="AssemblyFileName">Имя сборки из которой производим извлечение </param>
+        /// <param name="outputDir">Каталог для сохранения</param>
+        /// <returns></returns>
+        public bool ExtractFromAssembly(string AssemblyFileName, string outputDir)
+        {
+            try
+            {
+
+                Assembly assembly = Assembly.ReflectionOnlyLoadFrom(AssemblyFileName);
+
+                if (outputDir == "")
+                {
+                    outputDir = Path.GetDirectoryName(AssemblyFileName);
+                }
+
+                if (!Directory.Exists(outputDir))
+                {
+                    Directory.CreateDirectory(outputDir);
+                }
+
+                string[] manifestResourceNames = assembly.GetManifestResourceNames();
+
+                foreach (string resName in manifestResourceNames)
+                {
+                    Stream resStream = assembly.GetManifestResourceStream(resName);
+                    BinaryReader reader = new BinaryReader(resStream);
+
+                    UInt32 ResourceVersion = reader.ReadUInt32();
+
+                    if (ResourceVersion == 0xBEEFCACE)
+                    {
+                        string resxPath = Path.Combine(outputDir, Path.ChangeExtension(resName, ".resx"));
+
+                        if (!IsInsideDirectory(outputDir, resxPath) ||
+                            !(DecompileBinaryResource(resStream, resxPath)))
+                        {
+                            error = error + "Skip assembly resource \"" + resName + "\"";
+                        }
+                    }
+                }
+                error = error + endl + "Extract resource from assembly is done";
+                return (true);
+
+            }
+
+            catch (Exception ex)
+            {
+                error = error + ex.ToString() + endl;
+                return false;
+            }
+        }
+
+
+
+        public bool CompileSatelliteAssembly(string FullOutFileName, string InputResxDir, string DelimitedResxFilesString, string Culture,
+            bool Private, string PublicKey, String AsmVersion)
+        {
+            try
+            {
+                string[] ArryResxFiles = DelimitedResxFilesString.Split('/');
+
+                AssemblyName assemblyName = new AssemblyName();
+                assemblyName.Name = Path.GetFileNameWithoutExtension(FullOutFileName);
+                assemblyName.CultureInfo = new CultureInfo(Culture);
+                assemblyName.Version = new Version(AsmVersion);
+
+                if (PublicKey != null)
+                {
+                    FileInfo fiKey = new FileInfo(PublicKey);
+
+                    if (fiKey.Exists)
+                    {
+                        FileStream f = File.Open(PublicKey, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        assemblyName.Flags = AssemblyNameFlags.PublicKey;
+                        assemblyName.KeyPair = new StrongNameKeyPair(f);
+                        f.Close();
+                    }
+                    else
+                    {
+                        error = error + endl + "Key file \"" + PublicKey + "\" not found";
+                    }
+                }
+
+                AssemblyBuilder assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(
+                    assemblyName, AssemblyBuilderAccess.RunAndSave,
+                    Path.GetDirectoryName(FullOutFileName));
+
+                ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule(
+                    Path.GetFileName(FullOutFileName), Path.GetFileName(FullOutFileName));
+
+                try
+                {
+                    string CurPath = Directory.GetCurrentDirectory();
+
+                    IResourceWriter xamlRW = null;
+                    String resourceFileName;
+
+                    foreach (string ResxName in ArryResxFiles)
+                    {
+                        if (ResxName != "")
+                        {
+                            try
+                            {
+                                if (!string.IsNullOrEmpty(Path.GetDirectoryName(ResxName)))
+                                {
+                                    Directory.SetCurrentDirectory(
+                                        Path.GetDirectoryName(Path.GetFullPath(ResxName)));
+                                }
+
+                                if (string.Compare(Path.GetExtension(ResxName), ".resx", true) == 0)
+                                {
+                                    ResXResourceReader resXResourceReader =
+                                                       new ResXResourceReader(InputResxDir + ResxName);
+
+                                    IDictionaryEnumerator idict = resXResourceReader.GetEnumerator();
+                                    resourceFileName =
+                                           Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(ResxName))
+                                           + "." + Culture + ".resources";
+
+                                    IResourceWriter myResourceWriter = moduleBuilder.DefineResource(resourceFileName, "",
+                                          Private == true ? ResourceAttributes.Private : ResourceAttributes.Public);
+
+                                    while (idict.MoveNext())
+                                    {
+
+                                        try
+                                        {
+                                            myResourceWriter.AddResource(idict.Key.ToString(), idict.Value);
+                                        }
+
+                                        catch (Exception ex)
+                                        {
+                                            error = error + "Error! Skip resource item" +
+                                                  "\"" + idict.Key.ToString() + "\" " +
+                                                  (FDetailErrorMode == true ? ex.ToString() : "") + endl;
+                                        }
+                                    }
+                                }
+                                else if (string.Compare(Path.GetExtension(ResxName), ".xaml", true) == 0)
+                                {
+                                    if (xamlRW == null)
+                                    {
+                                        resourceFileName =
+                                        Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(FullOutFileName))
+                                        + ".g." + Culture + ".resources";
+
+                                        xamlRW = moduleBuilder.DefineResource(resourceFileName, "",
+                                             Private == true ? ResourceAttributes.Private : ResourceAttributes.Public);
+                                    }
+
+                                    MemoryStream readMS =
+                                        new MemoryStream(File.ReadAllBytes(InputResxDir + ResxName));
+
+                                    {
+                                        xamlRW.AddResource(Path.GetFileName(ResxName), readMS.ToArray());
+                                    }
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                error = error + "Error! Skip resource file" +
+                                     "\"" + ResxName + "\" " +
+                                     (FDetailErrorMode == true ? ex.ToString() : "") + endl;
+                            }
+                        }
+                    }
+
+                    // Resetting back to the previous current directory
+                    Directory.SetCurrentDirectory(CurPath);
+
+                    assemblyBuilder.Save(Path.GetFileName(FullOutFileName));
+                    error = error + endl + "Build satellite assembly done";
+                }
+                catch (Exception ex)
+                {
+                    error = error + endl + ex.ToString();
+                    return false;
+                }
+            }
+            catch (Exception ex)
+            {
+                error = error + ex.ToString() + endl;
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Компиляция Resx файла в бинарный (резервный метод резервирования ресурсов в сборке)
+        /// </summary>
+        /// <param name="ResxFileName"></param>
+        /// <returns></returns>
+        public bool CompileResXFile(String ResxFileName)
+        {
+            try
+            {
+                ResXResourceReader reader = new ResXResourceReader(ResxFileName);
+
+                IDictionaryEnumerator idict = reader.GetEnumerator();
+                ResourceWriter resWriter = new ResourceWriter(Path.ChangeExtension(ResxFileName, ".resources"));
+
+                while (idict.MoveNext())
+                {
+                    try
+                    {
+                        resWriter.AddResource(idict.Key.ToString(), idict.Value);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = error + endl +
+                            "Error! Skip resource item \"" +
+                            idict.Key.ToString() + "\"" +
+                            (FDetailErrorMode == true ? ex.ToString() : "") + endl;
+                    }
+                }
+
+                resWriter.Generate();
+                resWriter.Close();
+                error = error + endl + "Convert resx to binary resource is done";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = error + ex.ToString() + endl;
+                return false;
+            }
+        }
+    }
+}

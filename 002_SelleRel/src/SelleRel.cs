@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Collections;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
+using DorleLix;
 
 
 namespace SelleRel
@@ -18,12 +19,27 @@ namespace SelleRel
         private string error;
         private bool FDetailErrorMode = true;
         private string endl = Environment.NewLine;
+        private XAMLCompilerIntf xamlCompiler;
 
 
 
 
         public SelleRel()
         {
+        }
+
+        public SelleRel(XAMLCompilerIntf xamlCompiler)
+        {
+            this.xamlCompiler = xamlCompiler;
+        }
+
+        /// <summary>
+        /// The name of the XML file that holds the text of a BAML entry: BamlManager's root
+        /// element name, so "App.g" and "views/main.baml" give "App.views.main.baml.xml".
+        /// </summary>
+        private static string BamlXmlName(string resourcesName, string bamlKey)
+        {
+            return Path.GetFileNameWithoutExtension(resourcesName) + "." + bamlKey.Replace('/', '.') + ".xml";
         }
 
         public bool GetDetailErrorMode()
@@ -152,6 +168,12 @@ namespace SelleRel
 
                             fileIn1.Close();
                         }
+                        else if (xamlCompiler != null && Regex.Match(idict.Key.ToString(), ".baml$", RegexOptions.IgnoreCase).Success)
+                        {
+                            string resourcesName = Path.GetFileNameWithoutExtension(OutResxName);
+                            error += xamlCompiler.ExtractBaml((Stream)idict.Value, idict.Key.ToString(), resourcesName,
+                                Path.Combine(Path.GetDirectoryName(OutResxName), BamlXmlName(resourcesName, idict.Key.ToString())));
+                        }
                         else
                         {
                             myResXResourceWriter.AddResource(idict.Key.ToString(), idict.Value);
@@ -235,6 +257,13 @@ namespace SelleRel
         public bool CompileSatelliteAssembly(string FullOutFileName, string InputResxDir, string DelimitedResxFilesString, string Culture,
             bool Private, string PublicKey, String AsmVersion)
         {
+            return CompileSatelliteAssembly(FullOutFileName, InputResxDir, DelimitedResxFilesString, Culture,
+                Private, PublicKey, AsmVersion, null, false);
+        }
+
+        public bool CompileSatelliteAssembly(string FullOutFileName, string InputResxDir, string DelimitedResxFilesString, string Culture,
+            bool Private, string PublicKey, String AsmVersion, string ParentAssemblyFileName, bool CleanAfter)
+        {
             try
             {
                 string[] ArryResxFiles = DelimitedResxFilesString.Split('/');
@@ -244,7 +273,7 @@ namespace SelleRel
                 assemblyName.CultureInfo = new CultureInfo(Culture);
                 assemblyName.Version = new Version(AsmVersion);
 
-                if (PublicKey != null)
+                if (!string.IsNullOrEmpty(PublicKey))
                 {
                     FileInfo fiKey = new FileInfo(PublicKey);
 
@@ -274,6 +303,7 @@ namespace SelleRel
 
                     IResourceWriter xamlRW = null;
                     String resourceFileName;
+                    ArrayList inputFiles = new ArrayList();
 
                     foreach (string ResxName in ArryResxFiles)
                     {
@@ -286,6 +316,7 @@ namespace SelleRel
                                     Directory.SetCurrentDirectory(
                                         Path.GetDirectoryName(Path.GetFullPath(ResxName)));
                                 }
+                                inputFiles.Add(Path.GetFullPath(InputResxDir + ResxName));
 
                                 if (string.Compare(Path.GetExtension(ResxName), ".resx", true) == 0)
                                 {
@@ -316,8 +347,31 @@ namespace SelleRel
                                         }
                                     }
                                 }
-                                else if (string.Compare(Path.GetExtension(ResxName), ".xaml", true) == 0)
+                                else if (string.Compare(Path.GetExtension(ResxName), ".xaml", true) == 0 ||
+                                         string.Compare(Path.GetExtension(ResxName), ".xml", true) == 0)
                                 {
+                                    string bamlKey = null;
+                                    MemoryStream newBaml = null;
+                                    if (string.Compare(Path.GetExtension(ResxName), ".xml", true) == 0)
+                                    {
+                                        // The BAML is rebuilt from the parent's entry of the same name.
+                                        string parentName = Path.GetFileNameWithoutExtension(ParentAssemblyFileName) + ".g";
+                                        Stream parentResources = string.IsNullOrEmpty(ParentAssemblyFileName) ? null :
+                                            Assembly.ReflectionOnlyLoadFrom(ParentAssemblyFileName).GetManifestResourceStream(parentName + ".resources");
+                                        IDictionaryEnumerator bamlDict = parentResources == null ? null :
+                                            new ResourceReader(parentResources).GetEnumerator();
+                                        while (bamlKey == null && bamlDict != null && bamlDict.MoveNext())
+                                        {
+                                            if (string.Compare(BamlXmlName(parentName, bamlDict.Key.ToString()), Path.GetFileName(ResxName), true) == 0)
+                                                bamlKey = bamlDict.Key.ToString();
+                                        }
+                                        if (bamlKey == null)
+                                            throw new FileNotFoundException("No BAML entry of the parent assembly matches it");
+
+                                        error += xamlCompiler.LocalizeBaml((Stream)bamlDict.Value, bamlKey, parentName,
+                                            InputResxDir + ResxName, out newBaml);
+                                    }
+
                                     if (xamlRW == null)
                                     {
                                         resourceFileName =
@@ -328,11 +382,16 @@ namespace SelleRel
                                              Private == true ? ResourceAttributes.Private : ResourceAttributes.Public);
                                     }
 
-                                    MemoryStream readMS =
-                                        new MemoryStream(File.ReadAllBytes(InputResxDir + ResxName));
-
+                                    if (newBaml != null)
                                     {
-                                        xamlRW.AddResource(Path.GetFileName(ResxName), readMS.ToArray());
+                                        xamlRW.AddResource(bamlKey, newBaml);
+                                    }
+                                    else
+                                    {
+                                        MemoryStream readMS =
+                                            new MemoryStream(File.ReadAllBytes(InputResxDir + ResxName));
+
+                                        xamlRW.AddResource(Path.GetFileName(ResxName), readMS);
                                     }
                                 }
                             }
@@ -350,6 +409,12 @@ namespace SelleRel
 
                     assemblyBuilder.Save(Path.GetFileName(FullOutFileName));
                     error = error + endl + "Build satellite assembly done";
+
+                    if (CleanAfter)
+                    {
+                        foreach (string inputFile in inputFiles)
+                            File.Delete(inputFile);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -124,9 +124,9 @@ namespace DorleLix
                 }
 
                 AssemblyFileName = DequotStr(AssemblyFileName);
-                // A backslash is always appended, so with no dir: option the working directory
-                // becomes "\".
-                WorkingDir = DequotStr(WorkingDir) + @"\";
+                // A directory separator is always appended, so with no dir: option the working
+                // directory becomes the root.
+                WorkingDir = DequotStr(WorkingDir) + Path.DirectorySeparatorChar;
                 PublicKeyFile = DequotStr(PublicKeyFile);
             }
 
@@ -138,9 +138,9 @@ namespace DorleLix
 
         public static void Run( string[] args, XAMLCompilerIntf xamlCompiler )
         {
-            ALNOTIXNetResourceUtil Interface = new ALNOTIXNetResourceUtil(xamlCompiler);
+            SelleRel.SelleRel Interface = new SelleRel.SelleRel(xamlCompiler);
             CommandLine comline = new CommandLine(args);
-            Interface.DetailErrorMode = comline.DetailOut;
+            Interface.SetDetailErrorMode(comline.DetailOut);
 
             // Dependencies of the target assembly are probed in its own directory, then in its
             // parent, trying .dll before .exe. Returning null lets the load fail as usual. With no
@@ -187,12 +187,12 @@ namespace DorleLix
             switch (comline.Action)
             {
                 case ALNOTIXAction.Extract:
-                    Interface.ExtractResourceFiles(comline.AssemblyFileName, comline.WorkingDir);
-                    Console.WriteLine(Interface.GetLastError());
+                    Interface.ExtractFromAssembly(comline.AssemblyFileName, comline.WorkingDir);
+                    Console.WriteLine(Interface.GetOutputInfo());
                     break;
                 case ALNOTIXAction.Compile:
                     Interface.CompileSatelliteAssembly(comline.AssemblyFileName, comline.WorkingDir, comline.DelimitedFilesList, comline.Culture, comline.PrivateResources, comline.PublicKeyFile, comline.AsmVersion, comline.ParentAssemblyFileName, comline.CleanAfter);
-                    Console.WriteLine(Interface.GetLastError());
+                    Console.WriteLine(Interface.GetOutputInfo());
                     break;
                 case ALNOTIXAction.PrintVersion:
                     string Result = Interface.GetNETVersion(comline.AssemblyFileName);
@@ -206,7 +206,7 @@ namespace DorleLix
                     {
                         Interface.CompileResXFile(item);
                     }
-                    Console.WriteLine(Interface.GetLastError());
+                    Console.WriteLine(Interface.GetOutputInfo());
                     break;
                 case ALNOTIXAction.ExtractResource:
                     // No error output is printed for this action.

@@ -76,7 +76,7 @@ namespace DrateVo
                 Assembly asm = System.Reflection.Assembly.LoadFile(fileName);
                 foreach (string resourceName in asm.GetManifestResourceNames())
                 {
-                    if (System.Text.RegularExpressions.Regex.Match(resourceName, ".g.resources$").Success)
+                    if (System.Text.RegularExpressions.Regex.Match(resourceName, "\\.g\\.resources$").Success)
                         return "v3.0";
                 }
                 return asm.ImageRuntimeVersion;
@@ -165,7 +165,7 @@ namespace DrateVo
                 {
                     Stream resource = inpAsm.GetManifestResourceStream(resourceName);
                     BinaryReader binReader = new BinaryReader(resource);
-                    long magic = binReader.ReadUInt32();
+                    long magic = resource.Length < 4 ? 0 : binReader.ReadUInt32();
 
                     if (magic == 0xbeefcace &&
                         !DecompileBinaryResource(resource, outputDir + Path.ChangeExtension(resourceName, ".resx")))
@@ -194,7 +194,7 @@ namespace DrateVo
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FullOutFileName));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FullOutFileName)));
 
                 //Имея список входных файлов, переходим к получению списка каждого файла, имен входных файлов
                 //для последующего создания каждого файла
@@ -235,12 +235,15 @@ namespace DrateVo
                         if (inFileName == "") continue;
                         try
                         {
-                            //если имя содержит каталог, делаем его текущим
-                            if (Path.GetDirectoryName(inFileName) != "") Directory.SetCurrentDirectory(Path.GetDirectoryName(Path.GetFullPath(inFileName)));
+                            //каждый файл ищем от исходного текущего каталога
+                            Directory.SetCurrentDirectory(TempDirName);
+                            string resxPath = Path.GetFullPath(InputResxDir + inFileName);
+                            //если имя содержит каталог, делаем каталог файла текущим
+                            if (Path.GetDirectoryName(inFileName) != "") Directory.SetCurrentDirectory(Path.GetDirectoryName(resxPath));
 
                             //в asmbuilder определяем входной ресурсный файл
                             ResXResourceReader resXReader =
-                                new ResXResourceReader(InputResxDir + inFileName);
+                                new ResXResourceReader(resxPath);
                             IDictionaryEnumerator resEnum = resXReader.GetEnumerator();
                             string OutResFile = Path.GetFileNameWithoutExtension(inFileName) + ".resources";
 

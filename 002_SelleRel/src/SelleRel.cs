@@ -78,7 +78,7 @@ namespace SelleRel
                 string[] manifestResourceNames = assembly.GetManifestResourceNames();
                 foreach (string name in manifestResourceNames)
                 {
-                    Match match = Regex.Match(name, ".g.resources$");
+                    Match match = Regex.Match(name, "\\.g\\.resources$");
 
                     if (match.Success)
                     {
@@ -227,7 +227,7 @@ namespace SelleRel
                     Stream resStream = assembly.GetManifestResourceStream(resName);
                     BinaryReader reader = new BinaryReader(resStream);
 
-                    UInt32 ResourceVersion = reader.ReadUInt32();
+                    UInt32 ResourceVersion = resStream.Length < 4 ? 0 : reader.ReadUInt32();
 
                     if (ResourceVersion == 0xBEEFCACE)
                     {
@@ -311,17 +311,21 @@ namespace SelleRel
                         {
                             try
                             {
+                                // Each file is found from the starting directory, then its own
+                                // directory becomes the current one.
+                                Directory.SetCurrentDirectory(CurPath);
+                                string resxPath = Path.GetFullPath(InputResxDir + ResxName);
                                 if (!string.IsNullOrEmpty(Path.GetDirectoryName(ResxName)))
                                 {
                                     Directory.SetCurrentDirectory(
-                                        Path.GetDirectoryName(Path.GetFullPath(ResxName)));
+                                        Path.GetDirectoryName(resxPath));
                                 }
-                                inputFiles.Add(Path.GetFullPath(InputResxDir + ResxName));
+                                inputFiles.Add(resxPath);
 
                                 if (string.Compare(Path.GetExtension(ResxName), ".resx", true) == 0)
                                 {
                                     ResXResourceReader resXResourceReader =
-                                                       new ResXResourceReader(InputResxDir + ResxName);
+                                                       new ResXResourceReader(resxPath);
 
                                     IDictionaryEnumerator idict = resXResourceReader.GetEnumerator();
                                     resourceFileName =
@@ -357,7 +361,7 @@ namespace SelleRel
                                         // The BAML is rebuilt from the parent's entry of the same name.
                                         string parentName = Path.GetFileNameWithoutExtension(ParentAssemblyFileName) + ".g";
                                         Stream parentResources = string.IsNullOrEmpty(ParentAssemblyFileName) ? null :
-                                            Assembly.ReflectionOnlyLoadFrom(ParentAssemblyFileName).GetManifestResourceStream(parentName + ".resources");
+                                            Assembly.ReflectionOnlyLoadFrom(Path.Combine(CurPath, ParentAssemblyFileName)).GetManifestResourceStream(parentName + ".resources");
                                         IDictionaryEnumerator bamlDict = parentResources == null ? null :
                                             new ResourceReader(parentResources).GetEnumerator();
                                         while (bamlKey == null && bamlDict != null && bamlDict.MoveNext())
@@ -369,7 +373,7 @@ namespace SelleRel
                                             throw new FileNotFoundException("No BAML entry of the parent assembly matches it");
 
                                         error += xamlCompiler.LocalizeBaml((Stream)bamlDict.Value, bamlKey, parentName,
-                                            InputResxDir + ResxName, out newBaml);
+                                            resxPath, out newBaml);
                                     }
 
                                     if (xamlRW == null)
@@ -389,7 +393,7 @@ namespace SelleRel
                                     else
                                     {
                                         MemoryStream readMS =
-                                            new MemoryStream(File.ReadAllBytes(InputResxDir + ResxName));
+                                            new MemoryStream(File.ReadAllBytes(resxPath));
 
                                         xamlRW.AddResource(Path.GetFileName(ResxName), readMS);
                                     }

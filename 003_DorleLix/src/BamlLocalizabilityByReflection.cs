@@ -242,10 +242,10 @@ namespace DorleLix
                     if (_wellKnownAssemblies[index] == null)
                     {
                         // NOTE: Assemblies MUST be loaded by name instead of Assembly.LoadFrom to avoid dual instances
-                        _wellKnownAssemblies[index] = Assembly.Load(assemblyName);
+                        _wellKnownAssemblies[index] = Assembly.Load(GetCompatibleAssemblyName(_wellKnownAssemblyNames[index]));
                     }
-                    // Assembly.Load uses the name exactly as the BAML gave it. Because the slot is
-                    // static, whichever version loads first serves every later request.
+                    // The installed WPF assembly is loaded, whatever version the BAML names. Because
+                    // the slot is static, it serves every later request.
                     assembly = _wellKnownAssemblies[index];
                 }
             }

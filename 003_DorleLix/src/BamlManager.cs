@@ -75,7 +75,7 @@ namespace DorleLix
         public void SaveToFile(string FileName)
         {
             //create directory in case directory does not exist.
-            Directory.CreateDirectory(Path.GetDirectoryName(FileName));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FileName)));
 
             // create xml document and its root element
             XmlDocument doc = new XmlDocument();

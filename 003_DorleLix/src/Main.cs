@@ -128,6 +128,7 @@ namespace DorleLix
                 // directory becomes the root.
                 WorkingDir = DequotStr(WorkingDir) + Path.DirectorySeparatorChar;
                 PublicKeyFile = DequotStr(PublicKeyFile);
+                ParentAssemblyFileName = DequotStr(ParentAssemblyFileName);
             }
 
             public CommandLine(string[] args)

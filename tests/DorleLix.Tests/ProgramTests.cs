@@ -23,6 +23,8 @@ namespace DorleLix.Tests
 
             Assert.Equal("v4.0.30319", Run("pv", "asm:" + typeof(Main).Assembly.Location).Trim());
             Assert.Equal("v3.0", Run("pv", "asm:Gui.exe").Trim());
+            SaveAssembly("Forms.dll", "Forms.Dialog.resources", "title", "T");
+            Assert.Equal("v4.0.30319", Run("pv", "asm:Forms.dll").Trim());
             Assert.Equal("", Run("pv", "asm:missing.dll").Trim());
         }
 
@@ -68,11 +70,13 @@ namespace DorleLix.Tests
         [Fact]
         public void CompileSignedPrivateAndClean()
         {
-            Directory.CreateDirectory("in");
+            Directory.CreateDirectory("in/sub");
             WriteResx("in/Strings.resx", "Hello", "Привет");
+            WriteResx("in/sub/A.resx", "A", "А");
+            WriteResx("in/sub/B.resx", "B", "Б");
             File.WriteAllBytes("key.snk", new RSACryptoServiceProvider(1024).ExportCspBlob(true));
 
-            string output = Run("c", "asm:out/ru/App.resources.dll", "dir:in", "list:Strings.resx", "cul:ru",
+            string output = Run("c", "asm:out/ru/App.resources.dll", "dir:in", "list:Strings.resx/sub\\A.resx/sub\\B.resx", "cul:ru",
                 "v:1.2.3.4", "key:key.snk", "priv", "clean");
 
             Assert.Contains("Build satellite assembly done", output);
@@ -82,6 +86,7 @@ namespace DorleLix.Tests
             Assert.NotEmpty(name.GetPublicKeyToken());
             Assembly satellite = Assembly.LoadFile(Path.GetFullPath("out/ru/App.resources.dll"));
             Assert.Equal("Привет", ReadResources(satellite.GetManifestResourceStream("Strings.ru.resources"))["Hello"]);
+            Assert.Equal("Б", ReadResources(satellite.GetManifestResourceStream("B.ru.resources"))["B"]);
             using (PEReader pe = new PEReader(File.OpenRead("out/ru/App.resources.dll")))
             {
                 MetadataReader metadata = pe.GetMetadataReader();
@@ -89,6 +94,7 @@ namespace DorleLix.Tests
                     Assert.Equal(ManifestResourceAttributes.Private, metadata.GetManifestResource(resource).Attributes);
             }
             Assert.False(File.Exists("in/Strings.resx"));
+            Assert.False(File.Exists("in/sub/A.resx"));
         }
 
         [Fact]
@@ -124,6 +130,14 @@ namespace DorleLix.Tests
             File.WriteAllLines("options.txt", new[] { "PV", "asm:\"" + typeof(Main).Assembly.Location + "\"" });
 
             Assert.Equal("v4.0.30319", Run("f:options.txt").Trim());
+
+            SaveAssembly("Wpf.exe", "Wpf.g.resources", "views/main.baml", new MemoryStream(Encoding.ASCII.GetBytes("BAML")));
+            Directory.CreateDirectory("in");
+            File.WriteAllText("in/Wpf.views.main.baml.xml", "<Wpf.views.main.baml/>");
+            File.WriteAllLines("compile.txt", new[] { "c", "asm:Wpf.resources.dll", "dir:in", "list:Wpf.views.main.baml.xml",
+                "cul:ru", "v:1.0.0.0", "parent:\"Wpf.exe\"", "q" });
+            // The parent is found, so the run reaches the BAML step.
+            Assert.Contains("BamlManager", Run("f:compile.txt"));
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace DorleLix.Tests
             Assert.True(tool.CompileSatelliteAssembly("Wpf.resources.dll", "in/", "Wpf.views.main.baml.xml/Wpf.other.baml.xml/page.xaml",
                 "ru", false, "", "1.0.0.0", "Wpf.exe", false));
 
-            Assert.Equal(new[] { "BAML views/main.baml < in/Wpf.views.main.baml.xml" }, xaml.Calls);
+            Assert.Equal(new[] { "BAML views/main.baml < " + Path.GetFullPath("in/Wpf.views.main.baml.xml") }, xaml.Calls);
             string output = tool.GetOutputInfo();
             Assert.Contains("localized", output);
             Assert.Contains("Skip resource file\"Wpf.other.baml.xml\"", output);

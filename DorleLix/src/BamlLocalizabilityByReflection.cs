@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using System.Collections.Generic;
-using System.Security.Permissions;
 using System.Diagnostics;
 using System.Globalization;
 
@@ -41,8 +40,6 @@ namespace DorleLix
             {
                 _assemblies = new Dictionary<string, Assembly>(assemblies.Length);
 
-                FileIOPermission filePermission = new FileIOPermission(PermissionState.None);
-                filePermission.AllFiles = FileIOPermissionAccess.PathDiscovery;
                 for (int i = 0; i < assemblies.Length; i++)
                 {
                     if (assemblies[i] != null)

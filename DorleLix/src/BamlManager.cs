@@ -27,7 +27,7 @@ namespace DorleLix
         /// Converts LocalizationCategory names such as "Text" back to the enum when the XML is
         /// read.
         /// </summary>
-        private static TypeConverter StringConverter = TypeDescriptor.GetConverter(LocalizationCategory.Text);
+        private static TypeConverter CategoryConverter = TypeDescriptor.GetConverter(LocalizationCategory.Text);
         private static TypeConverter BoolTypeConverter = TypeDescriptor.GetConverter(true);
 
         public BamlManager(Stream baml_stream, string BamlKey, string AsmName)
@@ -117,7 +117,7 @@ namespace DorleLix
                 {
                     // A failing entry is reported and skipped. The remaining entries are still
                     // written.
-                    info += "Error! Skip baml resource \"" + ((BamlLocalizableResourceKey)Item.Key).ToString() + "\" " + e.ToString() + "\n";
+                    info += "Error! Skip baml resource \"" + Item.Key.ToString() + "\" " + e.ToString() + "\n";
                 }
             }
 
@@ -156,7 +156,7 @@ namespace DorleLix
                     BamlLocalizableResource value = new BamlLocalizableResource(
                         attributes.GetNamedItem("content").Value,
                         attributes.GetNamedItem("comments").Value,
-                        (LocalizationCategory)StringConverter.ConvertFrom(attributes.GetNamedItem("category").Value),
+                        (LocalizationCategory)CategoryConverter.ConvertFrom(attributes.GetNamedItem("category").Value),
                         (Boolean)BoolTypeConverter.ConvertFrom(attributes.GetNamedItem("modifiable").Value),
                         (Boolean)BoolTypeConverter.ConvertFrom(attributes.GetNamedItem("readable").Value)
                         );

@@ -196,8 +196,7 @@ namespace DorleLix
                     Console.WriteLine(Interface.GetOutputInfo());
                     break;
                 case ALNOTIXAction.PrintVersion:
-                    string Result = Interface.GetNETVersion(comline.AssemblyFileName);
-                    Console.WriteLine(Result);
+                    Console.WriteLine(Interface.GetNETVersion(comline.AssemblyFileName));
                     break;
                 case ALNOTIXAction.CompileResx:
                     // Files in list: are separated by '/'. Errors are printed once, after all of

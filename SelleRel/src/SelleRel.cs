@@ -64,9 +64,9 @@ namespace SelleRel
 
         public string GetOutputInfo()
         {
-            string a = error;
+            string output = error;
             error = "";
-            return a;
+            return output;
         }
 
         public string GetNETVersion(string fileName)
@@ -75,12 +75,9 @@ namespace SelleRel
             {
                 Assembly assembly = Assembly.ReflectionOnlyLoadFrom(fileName);
 
-                string[] manifestResourceNames = assembly.GetManifestResourceNames();
-                foreach (string name in manifestResourceNames)
+                foreach (string name in assembly.GetManifestResourceNames())
                 {
-                    Match match = Regex.Match(name, "\\.g\\.resources$");
-
-                    if (match.Success)
+                    if (Regex.Match(name, "\\.g\\.resources$").Success)
                     {
                         return "v3.0";
                     }
@@ -159,14 +156,14 @@ namespace SelleRel
                                     "\" points outside the output directory");
                             }
 
-                            FileStream fileIn1 = new FileStream(xamlPath, FileMode.Create);
+                            FileStream xamlFile = new FileStream(xamlPath, FileMode.Create);
 
                             byte[] byteBuffer = new byte[((Stream)idict.Value).Length];
 
                             ((Stream)idict.Value).Read(byteBuffer, 0, byteBuffer.Length);
-                            fileIn1.Write(byteBuffer, 0, byteBuffer.Length);
+                            xamlFile.Write(byteBuffer, 0, byteBuffer.Length);
 
-                            fileIn1.Close();
+                            xamlFile.Close();
                         }
                         else if (xamlCompiler != null && Regex.Match(idict.Key.ToString(), ".baml$", RegexOptions.IgnoreCase).Success)
                         {
@@ -220,9 +217,7 @@ namespace SelleRel
                     Directory.CreateDirectory(outputDir);
                 }
 
-                string[] manifestResourceNames = assembly.GetManifestResourceNames();
-
-                foreach (string resName in manifestResourceNames)
+                foreach (string resName in assembly.GetManifestResourceNames())
                 {
                     Stream resStream = assembly.GetManifestResourceStream(resName);
                     BinaryReader reader = new BinaryReader(resStream);
